@@ -3,7 +3,6 @@ using System.Threading;
 using System.Net.Security;
 using System.IO;
 using System.Collections.Generic;
-using DownloadAgent.ErrorHandling;
 
 namespace DownloadAgent
 {

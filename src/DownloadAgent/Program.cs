@@ -59,17 +59,17 @@ namespace DownloadAgent
             if (Logger.IsInitialized)
                 throw new Exception("Logger was already Initialized");
 
-            Logger.LoggingMode loggingMode;
+            DownloadAgentUtilities.Logger.LoggingMode loggingMode;
             SourceLevels filterLevel;
 
             try
             {
-                loggingMode = (Logger.LoggingMode)settings.Log.ModeAsInt;
+                loggingMode = (DownloadAgentUtilities.Logger.LoggingMode)settings.Log.ModeAsInt;
                 filterLevel = (SourceLevels)settings.Log.FilterLevelAsInt;
             }
             catch (Exception)
             {
-                loggingMode = Logger.LoggingMode.None;
+                loggingMode = DownloadAgentUtilities.Logger.LoggingMode.None;
                 filterLevel = SourceLevels.Off;
             }
 
