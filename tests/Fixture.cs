@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Threading;
 using System.Xml.Serialization;
 using DownloadAgent;
@@ -96,22 +97,27 @@ namespace DownloadAgentTests
             return slice;
         }
 
-        static Process Run(string file, string args)
+        static Process Run(string file, string args, StringBuilder output = null)
         {
             var info = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             var process = Process.Start(info);
+            process.OutputDataReceived += (sender, e) => { if (output != null) lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             return process;
         }
 
-        public static int RunToEnd(string file, string args)
+        // Runs a command to its end and returns what it printed; it must exit with 0.
+        public static string RunToEnd(string file, string args)
         {
-            using (var process = Run(file, args))
+            var output = new StringBuilder();
+            using (var process = Run(file, args, output))
             {
                 Assert.IsTrue(process.WaitForExit(120000), file + " did not end");
-                return process.ExitCode;
+                process.WaitForExit();
+                Assert.AreEqual(0, process.ExitCode, file + " " + args + ": " + output);
+                return output.ToString();
             }
         }
 

@@ -10,7 +10,7 @@ using static DownloadAgentTests.Fixture;
 
 namespace DownloadAgentTests
 {
-    // DownloadAgent.exe as its users run it: under mono-service, over HTTP on localhost.
+    // DownloadAgent.exe as its users run it: under mono-service, over HTTP on localhost, with the nginx origin.
     [TestClass]
     public class ServiceTest
     {
@@ -72,6 +72,26 @@ namespace DownloadAgentTests
             CollectionAssert.AreEqual(Slice(v1, 1000, 5000), Get(AssetPath(Origin, "get", "proxy.mp4", 1000, 5000, "a")));
             CollectionAssert.AreEqual(Slice(v2, 1000, 5000), Get(AssetPath(Origin, "get", "proxy.mp4", 1000, 5000, "a", true)));
             CollectionAssert.AreEqual(Slice(v2, 1000, 5000), Get(AssetPath(Origin, "get", "proxy.mp4", 1000, 5000, "b")));
+        }
+
+        // Mono's WCF never dispatches HEAD, so the size is asked of StratusAgent.Invoke_Head, as asset() does for HEAD.
+        [TestMethod]
+        public void HeadSize()
+        {
+            WriteOrigin("head", "a.mp4", 300000, 1);
+            StratusAgent.DownloadAgentStartup();
+            try
+            {
+                var agent = new StratusAgent();
+                Assert.AreEqual(300000, agent.Invoke_Head(Origin, "head", 0, -1, "a.mp4", "t", false));
+                Assert.AreEqual(100, agent.Invoke_Head(Origin, "head", 1000, 1100, "a.mp4", "t", false));
+                var e = Assert.ThrowsException<WebException>(() => agent.Invoke_Head(Origin, "head", 0, -1, "missing.mp4", "t", false));
+                Assert.AreEqual(HttpStatusCode.NotFound, ((HttpWebResponse)e.Response).StatusCode);
+            }
+            finally
+            {
+                StratusAgent.DownloadAgentShutdown();
+            }
         }
 
         [TestMethod]
@@ -158,6 +178,13 @@ namespace DownloadAgentTests
             Get(AssetPath(Origin, "log", "a.mp4", 0, -1, ""));
             using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 StringAssert.Contains(new StreamReader(stream).ReadToEnd(), "[CacheManager] Read: " + StratusAgent.MakeAssetId(Origin, "log"));
+        }
+
+        [TestMethod]
+        public void Installer()
+        {
+            StringAssert.Contains(RunToEnd("mono", "/usr/lib/mono/4.5/installutil.exe DownloadAgent.exe"), "OnCommitted");
+            StringAssert.Contains(RunToEnd("mono", "/usr/lib/mono/4.5/installutil.exe /u DownloadAgent.exe"), "OnAfterUninstall");
         }
     }
 }
