@@ -115,7 +115,7 @@ namespace DownloadAgentTests
             using (var process = Run(file, args, output))
             {
                 Assert.IsTrue(process.WaitForExit(120000), file + " did not end");
-                process.WaitForExit();
+                process.WaitForExit(); // lets the last output lines arrive
                 Assert.AreEqual(0, process.ExitCode, file + " " + args + ": " + output);
                 return output.ToString();
             }
@@ -125,7 +125,7 @@ namespace DownloadAgentTests
         {
             Directory.CreateDirectory(Path.Combine(Work, "origin", "temp"));
             nginx = Run("nginx", "-p " + Path.Combine(Work, "origin") + " -c " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nginx.conf"));
-            WaitFor("http://" + Origin + "/");
+            WaitUntil(() => Answers("http://" + Origin + "/"));
         }
 
         public static void StopOrigin()
@@ -140,7 +140,7 @@ namespace DownloadAgentTests
         public static void StartService()
         {
             service = Run("mono-service", "--debug -l:" + Path.Combine(Work, "service.lock") + " DownloadAgent.exe");
-            WaitFor("http://localhost:" + Port + "/DownloadAgent/Dummy/status");
+            WaitUntil(() => Answers("http://localhost:" + Port + "/DownloadAgent/Dummy/status"));
         }
 
         // SIGTERM, as a service manager or Ctrl+C would end mono-service.
@@ -153,7 +153,7 @@ namespace DownloadAgentTests
             service = null;
         }
 
-        // A job writes to the cache after its bytes are handed to the reader.
+        // Waits for a server to answer, or for a cache write, which a job makes after its bytes are handed to the reader.
         public static void WaitUntil(Func<bool> condition)
         {
             for (int i = 0; i < 150 && !condition(); i++)
@@ -161,25 +161,17 @@ namespace DownloadAgentTests
             Assert.IsTrue(condition());
         }
 
-        static void WaitFor(string url)
+        static bool Answers(string url)
         {
-            for (int i = 0; i < 150; i++)
+            try
             {
-                try
-                {
-                    using (WebRequest.Create(url).GetResponse())
-                        return;
-                }
-                catch (WebException e) when (e.Response != null)
-                {
-                    return;
-                }
-                catch (WebException)
-                {
-                    Thread.Sleep(200);
-                }
+                using (WebRequest.Create(url).GetResponse())
+                    return true;
             }
-            Assert.Fail("nothing answers at " + url);
+            catch (WebException e)
+            {
+                return e.Response != null;
+            }
         }
 
         public static int Send(string method, string path, out byte[] body)
