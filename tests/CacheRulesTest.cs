@@ -48,6 +48,20 @@ namespace DownloadAgentTests
             Assert.AreEqual(1, reloaded.ReadFromCache("kept", new Range(0, 100), "t", out etag, ms).Count);
         }
 
+        // The first write under a new token records its ETAG, so another range with the same token and ETAG joins it.
+        [TestMethod]
+        public void NewTokenKeepsETag()
+        {
+            var asset = new Asset(new CacheStatistics(), "etag", Path.Combine(Work, "etag"));
+            Assert.IsTrue(asset.WriteToCache("f", new Range(0, 100), "t", "\"e\"", new MemoryStream(new byte[100])));
+            Assert.IsTrue(asset.WriteToCache("f", new Range(100, 200), "t", "\"e\"", new MemoryStream(new byte[100])));
+            string etag;
+            var ms = new MemoryStream();
+            ms.SetLength(200);
+            Assert.IsTrue(asset.ReadFromCache("f", new Range(0, 200), "t", out etag, ms).Equals(new List<Range> { new Range(0, 200) }));
+            Assert.AreEqual("\"e\"", etag);
+        }
+
         // A storagePath that is not rooted is blanked, which turns the cache off.
         [TestMethod]
         public void UnrootedStoragePathIsBlanked()

@@ -97,7 +97,7 @@ namespace DownloadAgentTests
             return slice;
         }
 
-        static Process Run(string file, string args, StringBuilder output = null)
+        public static Process Run(string file, string args, StringBuilder output = null)
         {
             var info = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";

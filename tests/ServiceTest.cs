@@ -46,7 +46,23 @@ namespace DownloadAgentTests
             Assert.IsFalse(File.Exists(info));
             StopService();
             Assert.IsTrue(File.ReadAllText(info).Contains("<CacheToken>t</CacheToken>"));
-            StartService();
+
+            // A handler that cannot start (its cache folder lies under a file) fails the start, and the log tells why.
+            WriteStratusSettings(Path.Combine(LogFile, "cache"), 100);
+            var failed = Run("mono-service", "--debug -l:" + Path.Combine(Work, "failed.lock") + " DownloadAgent.exe");
+            try
+            {
+                Assert.IsTrue(failed.WaitForExit(30000), "the service runs on with no handler");
+                using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    StringAssert.Contains(new StreamReader(stream).ReadToEnd(), "System.IO.IOException");
+            }
+            finally
+            {
+                if (!failed.HasExited)
+                    failed.Kill();
+                WriteStratusSettings(Cache, 100);
+                StartService();
+            }
         }
 
         [TestMethod]
@@ -72,6 +88,10 @@ namespace DownloadAgentTests
             CollectionAssert.AreEqual(Slice(v1, 1000, 5000), Get(AssetPath(Origin, "get", "proxy.mp4", 1000, 5000, "a")));
             CollectionAssert.AreEqual(Slice(v2, 1000, 5000), Get(AssetPath(Origin, "get", "proxy.mp4", 1000, 5000, "a", true)));
             CollectionAssert.AreEqual(Slice(v2, 1000, 5000), Get(AssetPath(Origin, "get", "proxy.mp4", 1000, 5000, "b")));
+
+            // An origin that ignores Range answers 200 with the whole file, and no Content-Range.
+            byte[] whole = WriteOrigin("whole", "proxy.mp4", 300000, 3);
+            CollectionAssert.AreEqual(Slice(whole, 1000, 5000), Get(AssetPath(Origin, "whole", "proxy.mp4", 1000, 5000, "a")));
         }
 
         // Mono's WCF never dispatches HEAD, so the size is asked of StratusAgent.Invoke_Head, as asset() does for HEAD.

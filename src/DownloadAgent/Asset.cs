@@ -396,12 +396,14 @@ namespace DownloadAgent
                     m_CacheInfo.Add(FileName, info);
                 }
 
-                // A new token resets the whole entry. Under the same token, a changed ETAG drops
-                // only the ranges, so bytes from different file versions are never combined.
+                // A new token resets the whole entry and records this write's ETAG. Under the same
+                // token, a changed ETAG drops only the ranges, so bytes from different file versions
+                // are never combined.
                 if (info.CacheToken != cache_token)
                 {
                     info.InitializeInfo();
                     info.CacheToken = cache_token;
+                    info.OriginalFileETAG = etag;
                 }
                 else
                 {

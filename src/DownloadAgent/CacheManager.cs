@@ -369,17 +369,18 @@ namespace DownloadAgent
 
             MemoryStream mem = new MemoryStream();
 
-            // find or add the asset
+            // find or add the asset, and lock it before eviction can see it
             AssetNode asset;
+            AssetLocker locker;
             lock (this.m_Assets)
             {
                 asset = this.FindAsset(AssetId, CacheDir);
                 asset.Asset.UpdateLastUsedTime();
+                locker = new AssetLocker(asset.Asset);
             }
 
-            // lock the asset
             IAsset assetRef = asset.Asset;
-            using (AssetLocker locker = new AssetLocker(assetRef))
+            using (locker)
             {
 
                 Range OriginalRange = new Range(0, this.GetFileSize(asset, FileName, HttpUrl, CacheToken, NoCache));
@@ -445,9 +446,14 @@ namespace DownloadAgent
                         }
                         Requesting = Requesting.Extend(ExtendedRange);
                     }
+                    long RequestingSize = 0;
+                    foreach (Range range in Requesting)
+                    {
+                        RequestingSize += range.count;
+                    }
                     lock (this.m_Assets)
                     {
-                        GabageCollect(Requesting.Back.count);
+                        GabageCollect(RequestingSize);
                     }
 
                     foreach (Range range in Requesting)

@@ -35,6 +35,7 @@ namespace DownloadAgent
             }
             catch (Exception)
             {
+                settings = DrataTecServiceSettings.GetDefaultSettings();
             }
         }
 
@@ -67,8 +68,11 @@ namespace DownloadAgent
                     host.Open();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.WriteError(ex.ToString());
+                OnStop();
+                throw;
             }
         }
 

@@ -16,7 +16,15 @@ namespace DownloadAgent
             ResponseMemoryStream = new MemoryStream();
 
             Stream responseStream = Response.GetResponseStream();
-            responseStream.CopyTo(ResponseMemoryStream);
+            try
+            {
+                responseStream.CopyTo(ResponseMemoryStream);
+            }
+            catch
+            {
+                Response.Close();
+                throw;
+            }
         }
 
         public void Dispose()
@@ -50,7 +58,7 @@ namespace DownloadAgent
             }
             catch
             {
-                return "";
+                // no or an unknown character set: UTF-8 stays
             }
 
             result = encoding.GetString(this.ResponseMemoryStream.GetBuffer(), 0, (int)this.ResponseMemoryStream.Length);

@@ -174,9 +174,12 @@ namespace DownloadAgent
                                 {
                                     using (MemoryStream msServerResponse = result.ResultAsMemoryStream())
                                     {
+                                        // A 200 answer holds the whole file, so the range's bytes start at its start.
+                                        if (result.Response.StatusCode == System.Net.HttpStatusCode.OK)
+                                            msServerResponse.Seek(Math.Min(m_range.start, msServerResponse.Length), SeekOrigin.Begin);
                                         msServerResponse.CopyTo(m_ms);
                                         m_ms.Seek(0, SeekOrigin.Begin);
-                                        m_rActual.count = msServerResponse.Length;
+                                        m_rActual.count = m_ms.Length;
                                     }
                                 }
 
@@ -187,10 +190,12 @@ namespace DownloadAgent
                                     long originalSize = m_asset.GetOriginalFileSize(FileName, this.CacheToken);
                                     long actualFileSize = 0;
 
-                                    // Retrieve the actual file size from Content-Range
+                                    // Retrieve the actual file size from Content-Range; without one, or with an unknown total, the known size stays
                                     string currentContentRange = result.Response.GetResponseHeader("Content-Range");
                                     string parsedContentRange = currentContentRange.Trim(new char[] { '"' });
-                                    actualFileSize = Int64.Parse(parsedContentRange.Split('/')[1]);
+                                    string[] contentRangeParts = parsedContentRange.Split('/');
+                                    if (contentRangeParts.Length < 2 || !Int64.TryParse(contentRangeParts[1], out actualFileSize))
+                                        actualFileSize = originalSize;
 
                                     if (originalSize != actualFileSize)
                                     {

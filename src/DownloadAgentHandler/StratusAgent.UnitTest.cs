@@ -61,7 +61,7 @@ namespace DownloadAgentHandler
                         }
                         catch (Exception)
                         {
-                            continue;
+                            throw;
                         }
                     }
                 });
@@ -93,6 +93,7 @@ namespace DownloadAgentHandler
                         }
                         catch (Exception)
                         {
+                            throw;
                         }
 
                         if(h%10==0)

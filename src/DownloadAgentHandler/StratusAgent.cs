@@ -90,11 +90,11 @@ namespace DownloadAgentHandler
                         }
                     }
                 }
+            }
 
-                if (settings.LocalServer.Length > 0)
-                {
-                    DownloadAgent.Utility.WNetAddConnection2(@"\\" + settings.LocalServer + @"\proxy", "PASSWORD_PLACEHOLDER", "USER_PLACEHOLDER");
-                }
+            if (settings.LocalServer.Length > 0)
+            {
+                DownloadAgent.Utility.WNetAddConnection2(@"\\" + settings.LocalServer + @"\proxy", "PASSWORD_PLACEHOLDER", "USER_PLACEHOLDER");
             }
         }
 
@@ -173,7 +173,7 @@ namespace DownloadAgentHandler
                     long contentLength = Invoke_Head(server, guid, ByteIn, ByteOut, name, cache_token, nocache);
                     System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.ContentLength = contentLength;
                     if(contentLength > 0)
-                        System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.Headers.Add("Content-Range", "bytes " + ByteIn.ToString() + "-" + (ByteIn + contentLength - 1).ToString() + "/" + contentLength.ToString());
+                        System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.Headers.Add("Content-Range", "bytes " + ByteIn.ToString() + "-" + (ByteIn + contentLength - 1).ToString() + "/" + Invoke_Head(server, guid, 0, -1, name, cache_token, nocache).ToString());
                     return null;
                 }
                 else

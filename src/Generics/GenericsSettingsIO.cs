@@ -49,7 +49,7 @@ namespace Generics
                 }
                 catch
                 {
-                    settings = default(SettingsType);
+                    throw;
                 }
             }
 
