@@ -90,6 +90,13 @@ namespace DownloadAgentTests
             return WriteFile(Path.Combine(Work, "origin", "proxy", guid, name), length, seed);
         }
 
+        // The service's log, which the service may still be writing.
+        public static string ReadLog()
+        {
+            using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                return new StreamReader(stream).ReadToEnd();
+        }
+
         public static byte[] Slice(byte[] bytes, int from, int to)
         {
             var slice = new byte[to - from];

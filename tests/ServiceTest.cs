@@ -53,8 +53,7 @@ namespace DownloadAgentTests
             try
             {
                 Assert.IsTrue(failed.WaitForExit(30000), "the service runs on with no handler");
-                using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    StringAssert.Contains(new StreamReader(stream).ReadToEnd(), "System.IO.IOException");
+                StringAssert.Contains(ReadLog(), "System.IO.IOException");
             }
             finally
             {
@@ -196,8 +195,7 @@ namespace DownloadAgentTests
         {
             WriteOrigin("log", "a.mp4", 1000, 1);
             Get(AssetPath(Origin, "log", "a.mp4", 0, -1, ""));
-            using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                StringAssert.Contains(new StreamReader(stream).ReadToEnd(), "[CacheManager] Read: " + StratusAgent.MakeAssetId(Origin, "log"));
+            StringAssert.Contains(ReadLog(), "[CacheManager] Read: " + StratusAgent.MakeAssetId(Origin, "log"));
         }
 
         [TestMethod]

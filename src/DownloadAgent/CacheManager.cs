@@ -3,6 +3,7 @@ using System.Threading;
 using System.Net.Security;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace DownloadAgent
 {
@@ -446,14 +447,9 @@ namespace DownloadAgent
                         }
                         Requesting = Requesting.Extend(ExtendedRange);
                     }
-                    long RequestingSize = 0;
-                    foreach (Range range in Requesting)
-                    {
-                        RequestingSize += range.count;
-                    }
                     lock (this.m_Assets)
                     {
-                        GabageCollect(RequestingSize);
+                        GabageCollect(Requesting.Sum(range => range.count));
                     }
 
                     foreach (Range range in Requesting)
