@@ -413,7 +413,7 @@ namespace DownloadAgent
                 {
                     throw new ArgumentOutOfRangeException();
                 }
-                mem.SetLength((int)(ConstraintRange.count));
+                mem.SetLength(ConstraintRange.count);
 
                 // first lookup the range in the cache
                 string UsedETAG = "";

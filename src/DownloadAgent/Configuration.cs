@@ -14,8 +14,8 @@ namespace DownloadAgent
         {
             LogFileName = "";
             IdentifierString = "";
-            FilterLevelAsInt = (int)0;
-            ModeAsInt = (int)0;
+            FilterLevelAsInt = 0;
+            ModeAsInt = 0;
         }
     }
     public class DownloadAgentSettings

@@ -131,7 +131,7 @@ namespace DownloadAgent
                     using (FileStream filestream = File.Open(m_HttpUrl.Substring(7), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         filestream.Seek(m_range.start, SeekOrigin.Begin);
-                        m_ms.SetLength((int)m_range.count);
+                        m_ms.SetLength(m_range.count);
 
                         int read = filestream.Read(m_ms.GetBuffer(), 0, (int)m_range.count);
                         m_ms.SetLength(read);
