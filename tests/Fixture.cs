@@ -42,7 +42,7 @@ namespace DownloadAgentTests
             DrataTecServiceSettingsIO.SaveSettings(new DrataTecServiceSettings { Port = Port });
             WriteStratusSettings(Cache, 100);
             var log = new DownloadAgentSettings();
-            log.Log.ModeAsInt = 2;
+            log.Log.ModeAsInt = (int)DownloadAgentUtilities.Logger.LoggingMode.File;
             log.Log.LogFileName = LogFile;
             log.Log.FilterLevelAsInt = (int)SourceLevels.Information;
             using (var stream = File.Create(SettingsFolder + "DownloadAgent.xml"))
