@@ -615,7 +615,7 @@ namespace DownloadAgent
                 try
                 {
                     System.Xml.Serialization.XmlSerializer lTmp = new System.Xml.Serialization.XmlSerializer(typeof(AssetSerializeData));
-                    AssetSerializeData asd = new AssetSerializeData();
+                    AssetSerializeData asd;
                     using (FileStream lFileStream = File.OpenRead(infopath))
                     {
                         System.Xml.XmlReaderSettings settings = new System.Xml.XmlReaderSettings();

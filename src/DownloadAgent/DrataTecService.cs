@@ -41,10 +41,9 @@ namespace DownloadAgent
 
         protected override void OnStart(string[] args)
         {
-            var port = settings.Port;
             try
             {
-                var uri_builder = new UriBuilder("http", "localhost", port);
+                var uri_builder = new UriBuilder("http", "localhost", settings.Port);
                 plugins = GetTypesInNamespace(System.Reflection.Assembly.GetExecutingAssembly(), "DownloadAgentHandler");
                 foreach (var pclass in plugins)
                 {

@@ -48,8 +48,6 @@ namespace DownloadAgent
 
         public string ResultAsString()
         {
-            string result = null;
-
             System.Text.Encoding encoding = System.Text.Encoding.UTF8;
             
             try
@@ -61,9 +59,7 @@ namespace DownloadAgent
                 // no or an unknown character set: UTF-8 stays
             }
 
-            result = encoding.GetString(this.ResponseMemoryStream.GetBuffer(), 0, (int)this.ResponseMemoryStream.Length);
-
-            return result;
+            return encoding.GetString(this.ResponseMemoryStream.GetBuffer(), 0, (int)this.ResponseMemoryStream.Length);
         }
 
         public HttpWebResponse Response { get; protected set; }
@@ -97,8 +93,7 @@ namespace DownloadAgent
 
         public HttpRequestResult Request(string uri)
         {
-            HttpWebRequest webRequest = null;
-            webRequest = (HttpWebRequest)HttpWebRequest.Create(uri);
+            HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(uri);
 
             foreach (string key in OriginalRequestHeaders.Keys)
             {
@@ -164,8 +159,7 @@ namespace DownloadAgent
             webRequest.Method = MethodType.ToStringExt();
 
             HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse();
-            HttpRequestResult result = new HttpRequestResult(response);
-            return result;
+            return new HttpRequestResult(response);
         }
 
         public Dictionary<string, string> OriginalRequestHeaders { get; protected set; }

@@ -87,15 +87,13 @@ namespace DownloadAgent
         {
             rLow.start = elem.start > long.MinValue ? elem.start - 1 : elem.start;
             rLow.end = rLow.start + 1;
-            var a = buffer.lower_bound(rLow);
-            return a;
+            return buffer.lower_bound(rLow);
         }
         private int GetUpperBound(Range elem, out Range rUpp)
         {
             rUpp.end = elem.end < long.MaxValue ? elem.end + 1 : elem.end;
             rUpp.start = rUpp.end - 1;
-            var a = buffer.upper_bound(rUpp);
-            return a;
+            return buffer.upper_bound(rUpp);
         }
 		public void Clear()
 		{

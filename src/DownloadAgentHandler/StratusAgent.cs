@@ -147,8 +147,7 @@ namespace DownloadAgentHandler
 
             string httpUrl = MakeURL(server, guid, name);
 
-            System.IO.MemoryStream responseMs = s_CacheManager.Read(assetId, cacheDirPath, name, httpUrl, ByteIn, ByteOut, cache_token, nocache);
-            return responseMs;
+            return s_CacheManager.Read(assetId, cacheDirPath, name, httpUrl, ByteIn, ByteOut, cache_token, nocache);
         }
 
         public string status()

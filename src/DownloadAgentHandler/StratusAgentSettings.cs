@@ -68,8 +68,7 @@ namespace DownloadAgentHandler
     {
         public new static StratusAgentSettings LoadSettings()
         {
-            StratusAgentSettings retSettings = new StratusAgentSettings();
-            retSettings = GenericsSettingsIO<StratusAgentSettings, StratusAgentSettingsFileInfo>.LoadSettings();
+            StratusAgentSettings retSettings = GenericsSettingsIO<StratusAgentSettings, StratusAgentSettingsFileInfo>.LoadSettings();
             if (!string.IsNullOrEmpty(retSettings.storagePath))
             {
                 if (!Path.IsPathRooted(retSettings.storagePath))

@@ -31,8 +31,7 @@ namespace Generics
     {
         private static SettingsType GetDefaultSettings()
         {
-            SettingsType settings = GenericSettings<SettingsType>.GetDefaultSettings();
-            return (settings);
+            return GenericSettings<SettingsType>.GetDefaultSettings();
         }
 
         private static SettingsType CreateSettings(string settingsFile, SettingsType settings = null)
@@ -58,7 +57,7 @@ namespace Generics
 
         public static SettingsType LoadSettings()
         {
-            SettingsType settings = new SettingsType();
+            SettingsType settings;
             SettingsFileInfoType settingsFileInfo = new SettingsFileInfoType();
             string folder = settingsFileInfo.SettingsFolder;
             string file = folder + settingsFileInfo.SettingsFile;
