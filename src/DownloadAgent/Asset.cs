@@ -595,10 +595,10 @@ namespace DownloadAgent
             String infopath = Path.Combine(m_CacheDir, "cache_info.xml");
             if (!Directory.Exists(m_CacheDir)) Directory.CreateDirectory(m_CacheDir);
             AssetSerializeData asd = ConvertToSerializeData();
-            System.Xml.Serialization.XmlSerializer lTmp = new System.Xml.Serialization.XmlSerializer(typeof(AssetSerializeData));
+            System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(AssetSerializeData));
             using (FileStream lFileStream = File.Create(infopath))
             {
-                lTmp.Serialize(lFileStream, asd);
+                serializer.Serialize(lFileStream, asd);
             }
         }
 
@@ -614,7 +614,7 @@ namespace DownloadAgent
             {
                 try
                 {
-                    System.Xml.Serialization.XmlSerializer lTmp = new System.Xml.Serialization.XmlSerializer(typeof(AssetSerializeData));
+                    System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(AssetSerializeData));
                     AssetSerializeData asd;
                     using (FileStream lFileStream = File.OpenRead(infopath))
                     {
@@ -623,7 +623,7 @@ namespace DownloadAgent
                         settings.XmlResolver = null;
                         using (System.Xml.XmlReader reader = System.Xml.XmlReader.Create(lFileStream, settings))
                         {
-                            asd = (AssetSerializeData)lTmp.Deserialize(reader);
+                            asd = (AssetSerializeData)serializer.Deserialize(reader);
                         }
                     }
                     ConvertFromSerializeData(asd);

@@ -250,13 +250,13 @@ namespace DownloadAgent
                 }
             }
         }
-		public bool Equals(List<Range> rrr)
+		public bool Equals(List<Range> ranges)
 		{
-			if (buffer.Count != rrr.Count)
+			if (buffer.Count != ranges.Count)
 				return false;
 			for (int i = 0; i < buffer.Count; i++)
 			{
-				if (buffer[i].start != rrr[i].start || buffer[i].end != rrr[i].end)
+				if (buffer[i].start != ranges[i].start || buffer[i].end != ranges[i].end)
 					return false;
 			}
 			return true;
